@@ -11,12 +11,6 @@ namespace Brimerel.MIP.Platform.Domain
     [DataContract]
     public class Session
     {
-        [DataMember]
-        private bool _hasExecutionErrorOrWarning;
-
-        [DataMember]
-        private uint _crc32;
-
         private List<AuditTrailSession> _auditTrail;
         private SignatureContainer _signatureContainer;
         private string _loadedPath;
@@ -52,6 +46,18 @@ namespace Brimerel.MIP.Platform.Domain
         public bool IsDirty { get; set; }
 
         /// <summary>
+        /// Set when the run logged a warning or an error.
+        /// </summary>
+        [DataMember]
+        public bool HasExecutionErrorOrWarning { get; private set; }
+
+        /// <summary>
+        /// The CRC-32 of the archive the run was saved to.
+        /// </summary>
+        [DataMember]
+        public uint Crc32 { get; private set; }
+
+        /// <summary>
         /// The archive the session was loaded from and is saved to.
         /// </summary>
         public string GetLoadedPath()
@@ -66,12 +72,12 @@ namespace Brimerel.MIP.Platform.Domain
 
         public void SetExecutionErrorOrWarningFlag(bool hasErrorOrWarning)
         {
-            _hasExecutionErrorOrWarning = hasErrorOrWarning;
+            HasExecutionErrorOrWarning = hasErrorOrWarning;
         }
 
         public void SetCrc32(uint crc32)
         {
-            _crc32 = crc32;
+            Crc32 = crc32;
         }
 
         public void AddAuditTrailSession(AuditTrailSession entry)
