@@ -122,13 +122,7 @@ namespace Brimerel.MIP.Platform.SimulatedInstrument
         /// </summary>
         public void Abort()
         {
-            while (_received.TryTake(out _))
-            {
-            }
-            var old = _abortSource;
-            _abortSource = new CancellationTokenSource();
-            old.Cancel();
-            _received.Add(AbortCommand);
+            Interrupt(AbortCommand);
         }
 
         public void Dispose()
@@ -137,11 +131,11 @@ namespace Brimerel.MIP.Platform.SimulatedInstrument
         }
 
         /// <summary>
-        /// The operator leaves remote mode on the front panel.
+        /// The operator leaves remote mode on the front panel, which stops what the instrument is doing.
         /// </summary>
         public void PressExitOnFrontPanel()
         {
-            _received.Add(FrontPanelExitCommand);
+            Interrupt(FrontPanelExitCommand);
         }
 
         public void ReportCommunicationError(CommunicationMessageType type)
@@ -185,6 +179,17 @@ namespace Brimerel.MIP.Platform.SimulatedInstrument
             }
             SentCommand?.Invoke(this, new StringCommandEventArgs { Message = text });
             _received.Add(text);
+        }
+
+        private void Interrupt(string command)
+        {
+            while (_received.TryTake(out _))
+            {
+            }
+            var old = _abortSource;
+            _abortSource = new CancellationTokenSource();
+            old.Cancel();
+            _received.Add(command);
         }
 
         private void Run()
