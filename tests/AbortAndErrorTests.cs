@@ -39,7 +39,7 @@ public class AbortAndErrorTests
     [Fact]
     public void An_abort_stops_the_run_saves_it_as_aborted_and_ends_with_the_instruments_EAK()
     {
-        using var rig = new EngineRig();
+        using var rig = new EngineRig(ApplicationVersion.DDE);
         var aborted = Next<SessionAbortedEventArgs>(h => rig.Engine.SessionAborted += h);
         var abortDone = Next<SessionAbortedEventArgs>(h => rig.Engine.AbortFromInstrument += h);
         var session = StartLongRun(rig);
@@ -51,7 +51,9 @@ public class AbortAndErrorTests
         Assert.False(rig.Engine.ProtocolRunner.IsRunning());
         Assert.True(session.State.HasFlag(SessionState.Aborted));
         Assert.True(session.Results.Count < 400);
-        Assert.Contains("Aborted", Encoding.UTF8.GetString(ReadArchive(session.GetLoadedPath())["Session.xml"]));
+        var files = ReadArchive(session.GetLoadedPath());
+        Assert.Contains("Aborted", Encoding.UTF8.GetString(files["Session.xml"]));
+        Assert.Contains("was aborted by operator on", Encoding.UTF8.GetString(files["AuditTrail.xml"]));
         Assert.True(SpinWait.SpinUntil(() => rig.Sent.Contains("EakSk") && rig.Sent.Contains("PlateSk default"), EngineRig.Timeout));
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for a microplate reader and its driver (a device): a simulated instrument that
 // answers the command texts it is sent with reply texts on its own thread, as an instrument
-// answers over its line. It measures by formula, keeps timers and shaking, and can be told to
+// answers over its line. It measures by formula, keeps timers, and can be told to
 // stay silent, to fail a measurement, to leave remote mode from its front panel, or to report
 // a communication error.
 using System;
@@ -56,8 +56,6 @@ namespace Brimerel.MIP.Platform.SimulatedInstrument
         /// While silent, the instrument answers nothing.
         /// </summary>
         public bool Silent { get; set; }
-
-        public bool Shaking { get; private set; }
 
         public IReadOnlyList<string> Log
         {
@@ -224,15 +222,10 @@ namespace Brimerel.MIP.Platform.SimulatedInstrument
             switch (command)
             {
                 case AbortCommand:
-                    Shaking = false;
                     Reply(End("EakSk", message: "Run aborted on the instrument"));
                     break;
                 case FrontPanelExitCommand:
                     Reply(End("ExitSk"));
-                    break;
-                case "ShakeSk":
-                    Shaking = words[1] == "on";
-                    Reply(End(command));
                     break;
                 case "TimerSk":
                     ProcessTimer(words, abort);
