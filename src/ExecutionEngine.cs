@@ -458,7 +458,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         public System.Guid GetCurrentStepId()
         {
             var step = _protocolRunner.GetCurrentStep();
-            if (step == null)
+            if (step == null || step.DomainStep == null)
             {
                 return Guid.Empty;
             }

@@ -60,10 +60,17 @@ public class SessionRunTests
         using var rig = new EngineRig();
         var session = rig.MakeSession(2, Measurement(1));
         var prompt = Next<UserActionEventArgs>(h => rig.Engine.UserAction += h);
+        var current = new TaskCompletionSource<Guid>();
+        rig.Engine.UserAction += (s, e) =>
+        {
+            try { current.TrySetResult(rig.Engine.GetCurrentStepId()); }
+            catch (Exception x) { current.TrySetException(x); }
+        };
 
         rig.Run(session);
 
         Assert.Equal("Change the plate: insert Plate 2, plate 2 of 2.", Wait(prompt).UserActionPackage.Message);
+        Assert.Equal(Guid.Empty, Wait(current.Task));
         Assert.Equal(new[] { "PlateSk in", "PlateSk out", "PlateSk in", "PlateSk out" }, rig.Sent.Where(c => c.StartsWith("PlateSk")));
         Assert.Equal(8, session.Results.Count);
         Assert.All(session.PlateLayout.Plates, p => Assert.Equal(4, session.Results.Count(r => p.Wells.Contains(r.Well))));
