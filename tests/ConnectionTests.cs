@@ -55,6 +55,8 @@ public class ConnectionTests
         rig.Engine.StepStarted += (s, e) => closedDuringRun = rig.Engine.CloseConnection();
         rig.Run(session);
         Assert.False(closedDuringRun);
+        // SessionExecuted comes before the runner lets go of its last step.
+        Assert.True(SpinWait.SpinUntil(() => !rig.Engine.Executing(), EngineRig.Timeout));
 
         rig.Engine.SendEak();
         rig.Engine.Disconnect();
