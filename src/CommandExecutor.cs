@@ -59,8 +59,10 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
 
         public void SendAgain()
         {
-            if (_current != null)
-                _current.Execute();
+            // The worker may set _current at any time, so it is read once.
+            var current = _current;
+            if (current != null)
+                current.Execute();
         }
 
         public void Clear()
@@ -70,21 +72,23 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
             {
                 //NOP
             }
-            if (_current != null)
+            var current = _current;
+            if (current != null)
             {
                 // Setting the Blocker releases a worker waiting on the current action, so clearing
                 // does not leave it stuck.
-                if (_current.IsBlocking)
-                    _current.Blocker.Set();
+                if (current.IsBlocking)
+                    current.Blocker.Set();
             }
             
         }
 
         public void Stop()
         {
-            // Cancellation is only checked between drains, so a worker waiting on the event or a
-            // Blocker keeps waiting.
+            // Cancellation is only checked between drains, so an idle worker is woken to exit; a
+            // worker waiting on a Blocker keeps waiting.
             _cancellationSource.Cancel();
+            _newTasks.Set();
         }
 
         public bool HasTasks()

@@ -226,15 +226,16 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         }
 
         /// <summary>
-        /// Disconnects the instrument connection, closing it first if the instrument is taking commands.
+        /// Disconnects the instrument connection, closing it first if the instrument is taking commands
+        /// and no protocol is executing.
         /// </summary>
         public virtual void Disconnect()
         {
             _instrument.WriteToLog(">>", string.Format("ExecutionEngine.Disconnect(), TakingCommands = {0}", _instrument.TakingCommands), _instrument.SerialNumber);
 
-            if (_instrument.TakingCommands)
+            // While a protocol runs CloseConnection sends nothing, so no ExitSk reply is awaited.
+            if (_instrument.TakingCommands && CloseConnection())
             {
-                CloseConnection();
                 // Busy-waits without a timeout until the ExitSk reply clears TakingCommands. If
                 // that reply never arrives, this call does not return.
                 while (_instrument.TakingCommands)
@@ -336,6 +337,13 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                 {
                     ExecuteStep(step);
                 }
+            }
+            else
+            {
+                // Nothing runs, so the writers that StartPersisting began are stopped again.
+                _measurementPersistCancellationSource.Cancel();
+                _runLogPersistCancellationSource.Cancel();
+                Task.WaitAll(_measurementPersistTask, _runLogPersistTask);
             }
 
             return success;
@@ -908,9 +916,8 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                                 response.RunLogData.Type = MessageType.ExecutionErrorEnd;
                             }
 
-                            // response.RunLogData is dereferenced here without the null check used
-                            // on the line above.
-                            var ea = new SessionAbortedEventArgs { Time = response.RunLogData.Time, Reponse = response };
+                            // An EAK without run-log data is timed on arrival.
+                            var ea = new SessionAbortedEventArgs { Time = response.RunLogData != null ? response.RunLogData.Time : DateTime.UtcNow, Reponse = response };
                             EndPersistingAfterAbort(ea);
                             _instrument.WriteToLog(">>",
                                 "ExecutionEngine.HandleResponse(): _protocolRunner.HandleReply(response) FIRE SessionAbortedEvent.", _instrument.SerialNumber);
@@ -1045,8 +1052,8 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
             _measurementPersistCancellationSource = new CancellationTokenSource();
             // Background writer for measurements: drains the queue whenever PersistResponse
             // signals, and otherwise wakes every 250 ms to check for cancellation. It runs until
-            // EndPersisting cancels it, and only then finalizes the SHA-256 hash of everything
-            // written.
+            // EndPersisting, or a failed start of the run, cancels it, and only then finalizes the
+            // SHA-256 hash of everything written.
             _measurementPersistTask = new TaskFactory().StartNew(t =>
                 {
                     var hasher = SHA256.Create();
@@ -1054,10 +1061,9 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                     using (var cryptoStream = new CryptoStream(outputStream, hasher, CryptoStreamMode.Write))
                     {
                      ulong resultIndex = 0;
-                     // The token is cancelled only by EndPersisting. After cancellation, items
-                     // still queued but not yet picked up by a wake-up are not written to the
-                     // file.
-                     while (!((CancellationToken)t).IsCancellationRequested)
+                     // After cancellation the writer goes on until the queue is empty, so no
+                     // queued item is lost.
+                     while (!((CancellationToken)t).IsCancellationRequested || !_measurementPersistQueue.IsEmpty)
                      {
                          // AutoResetEvent clears itself on release, so one Set can cover several
                          // enqueued items. This is why the whole queue is drained in an inner loop
@@ -1085,12 +1091,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                                      // writer task.
                                      AddResult(mData);
                                      var measStr = mData.ToCsv() + "\r\n";
-                                     var bytes = Encoding.Default.GetBytes(measStr);
-                                     // Text is encoded with the system ANSI code page and then
-                                     // converted to UTF-8. Characters that code page cannot
-                                     // represent are replaced before conversion, so the file is
-                                     // UTF-8 but holds only ANSI-representable text.
-                                     var utf8Bytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, bytes);
+                                     var utf8Bytes = Encoding.UTF8.GetBytes(measStr);
                                      cryptoStream.Write(utf8Bytes, 0, utf8Bytes.Length);
                                      cryptoStream.Flush();
                                      resultIndex++;
@@ -1124,7 +1125,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                     using (var outputStream = new FileStream(Path.Combine(tempPath, "Execution.log"), FileMode.Create, FileAccess.Write))
                     using (var cryptoStream = new CryptoStream(outputStream, hasher, CryptoStreamMode.Write))
                     {
-                        while (!((CancellationToken)t).IsCancellationRequested)
+                        while (!((CancellationToken)t).IsCancellationRequested || !_runLogPersistQueue.IsEmpty)
                     {
                         if (_runLogPersistEvent.WaitOne(250))
                         {
@@ -1135,8 +1136,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                                 if(data != null)
                                 {
                                     // The flag is set when the entry is written, not when it is
-                                    // queued. A warning still waiting in the queue at cancellation
-                                    // does not set it.
+                                    // queued.
                                     if (data.Severity != Severity.Information)
                                     {
                                         _session.SetExecutionErrorOrWarningFlag(true);
@@ -1147,8 +1147,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                                     data.StepIndex = stepIndex;
 
                                     var logStr = data.ToCsv() + "\r\n";
-                                    var bytes = Encoding.Default.GetBytes(logStr);
-                                    var utf8Bytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, bytes);
+                                    var utf8Bytes = Encoding.UTF8.GetBytes(logStr);
                                     cryptoStream.Write(utf8Bytes, 0, utf8Bytes.Length);
                                     cryptoStream.Flush();
                                 }

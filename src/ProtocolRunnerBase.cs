@@ -231,7 +231,9 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         /// </summary>
         public virtual void Abort(AbortType abortType, IResponse response = null)
         {
-            // Clearing the current step makes IsRunning return false at once.
+            // Clearing the current step makes IsRunning return false at once; its listeners go
+            // first, as GetNextStep no longer sees it.
+            this.DetachListeners(this.CurrentExecutableStep);
             this.CurrentExecutableStep = null;
             this._aborted = true;
             if (this.AbortedTokenSource != null)

@@ -56,9 +56,9 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         /// </summary>
         public void Stop()
         {
-            // The worker sees cancellation only after its next wake, so a blocked worker keeps
-            // waiting until another response arrives.
+            // The worker sees cancellation only after a wake, so it is woken to exit.
             _cancellationSource.Cancel();
+            _newTasks.Set();
         }
         public int QueueSize
         {
@@ -80,13 +80,21 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                 // Null or empty replies are skipped without calling the mapper.
                 if (!String.IsNullOrEmpty(response))
                 {
-                    Queue<IResponse> listOfResp = _mapper.ParseResponses(response);
-
-                    while (listOfResp.Count > 0)
+                    // A reply the mapper cannot parse, or whose handler throws, is dropped, so the
+                    // worker lives on for the replies after it.
+                    try
                     {
-                        var result = listOfResp.Dequeue();
-                        // Responses are raised in the order the mapper queued them.
-                        NewResponse?.Invoke(this, new ResponseEventArgs() { Response = result });
+                        Queue<IResponse> listOfResp = _mapper.ParseResponses(response);
+
+                        while (listOfResp.Count > 0)
+                        {
+                            var result = listOfResp.Dequeue();
+                            // Responses are raised in the order the mapper queued them.
+                            NewResponse?.Invoke(this, new ResponseEventArgs() { Response = result });
+                        }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }

@@ -58,6 +58,23 @@ public class AbortAndErrorTests
     }
 
     [Fact]
+    public void An_EAK_reply_without_a_run_log_line_still_completes_the_abort()
+    {
+        using var rig = new EngineRig();
+        var session = rig.MakeSession(1, Measurement(1));
+        rig.Connect();
+        rig.Instrument.Silent = true;
+        var abortDone = Next<SessionAbortedEventArgs>(h => rig.Engine.AbortFromInstrument += h);
+        rig.Engine.ExecuteSession(session, false);
+
+        rig.Engine.Abort(AbortType.Abort);
+        rig.Replies.AddResponse("END EakSk OK 0");
+
+        Assert.Equal(CommandType.EakSk, Wait(abortDone).Reponse.CommandType);
+        Assert.True(session.State.HasFlag(SessionState.Aborted));
+    }
+
+    [Fact]
     public void A_warning_reply_is_reported_logged_and_flagged_and_the_run_goes_on()
     {
         using var rig = new EngineRig();

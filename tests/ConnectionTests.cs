@@ -69,6 +69,20 @@ public class ConnectionTests
     }
 
     [Fact]
+    public void Disconnecting_during_a_run_does_not_wait_for_an_exit_reply()
+    {
+        using var rig = new EngineRig();
+        var session = rig.MakeSession(1, Measurement(1));
+        rig.Connect();
+        rig.Instrument.Silent = true;
+        Assert.True(rig.Engine.ExecuteSession(session, false));
+
+        Assert.True(Task.Run(rig.Engine.Disconnect).Wait(EngineRig.Timeout));
+        Assert.False(rig.Engine.IsConnected());
+        Assert.DoesNotContain("ExitSk", rig.Sent);
+    }
+
+    [Fact]
     public void The_post_handshake_update_runs_only_for_the_instruments_own_model()
     {
         using var rig = new EngineRig();
@@ -126,10 +140,12 @@ public class ConnectionTests
         var processing = new ResultProcessing(mapper);
         var raised = new List<IResponse>();
         var three = new CountdownEvent(3);
-        processing.NewResponse += (s, e) => { raised.Add(e.Response); three.Signal(); };
+        Thread worker = null;
+        processing.NewResponse += (s, e) => { worker = Thread.CurrentThread; raised.Add(e.Response); three.Signal(); };
 
         processing.AddResponse("EXE MeasSk\nEND MeasSk WRN 12");
         processing.AddResponse("");
+        processing.AddResponse("malformed");
         processing.AddResponse("END ConSk OK 0");
 
         Assert.True(three.Wait(EngineRig.Timeout));
@@ -137,5 +153,6 @@ public class ConnectionTests
         Assert.True(raised[0].IsExecuting);
         Assert.True(raised[1].IsCompleted && raised[1].IsWarning && raised[1].CompletionStatusCode == 12);
         processing.Stop();
+        Assert.True(SpinWait.SpinUntil(() => !worker.IsAlive, EngineRig.Timeout));
     }
 }

@@ -19,7 +19,8 @@ public sealed class EngineRig : IDisposable
     public EngineRig(ApplicationVersion version = ApplicationVersion.RE)
     {
         Mapper = new SimulatedCommandMapper(Instrument);
-        Engine = new ExecutionEngine(Instrument, Mapper, new CommandExecutor(), new ResultProcessing(Mapper),
+        Replies = new ResultProcessing(Mapper);
+        Engine = new ExecutionEngine(Instrument, Mapper, new CommandExecutor(), Replies,
             new SimulatedProtocolRunner(), new DomainTypeCatalog(), version);
         Instrument.SentCommand += (s, e) => { lock (_sent) _sent.Add(e.Message); };
         Engine.RunLogEvent += (s, e) => { lock (_runLog) _runLog.Add(e.RunLogData); };
@@ -34,6 +35,11 @@ public sealed class EngineRig : IDisposable
     public SimulatedInstrument Instrument { get; } = new SimulatedInstrument();
 
     public SimulatedCommandMapper Mapper { get; }
+
+    /// <summary>
+    /// The engine's reply processing, where a test can hand in a reply as the instrument would.
+    /// </summary>
+    public ResultProcessing Replies { get; }
 
     public ExecutionEngine Engine { get; }
 
