@@ -18,11 +18,11 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         #region Fields
 
         /// <summary>
-        /// The DEFAUL t_ numbe r_ o f_ timers
+        /// The default number of timers
         /// </summary>
         private const uint DEFAULT_NUMBER_OF_TIMERS = 5;
         /// <summary>
-        /// The DEFAUL t_ tim e r_ reserve d_ fo r_ comman d_ steps
+        /// The default timer reserved for command steps
         /// </summary>
         private const uint DEFAULT_TIMER_RESERVED_FOR_COMMAND_STEPS = 1;
         /// <summary>
@@ -709,7 +709,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                     this.DurationWait?.Invoke(this, new DurationWaitEventArgs { Wait = timeLeft, DomainStepId = step.Id });
                     // Blocks synchronously on the delay; a wait longer than about 24.8 days
                     // overflows the int millisecond count.
-                    var sleep = this.Wait((int)timeLeft.TotalMilliseconds).Result;
+                    this.Wait((int)timeLeft.TotalMilliseconds).Wait();
                 }
             }
         }
@@ -879,8 +879,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         /// <param name="package">The package.</param>
         protected virtual void WaitLoopInterval(ExecPackage package)
         {
-            var check = GetIterationInterval(package.ExecutionNode.Step);
-            this.WaitInstrumentTimer(package, check);
+            this.WaitInstrumentTimer(package, GetIterationInterval(package.ExecutionNode.Step));
         }
 
         /// <summary>
@@ -987,7 +986,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         /// <returns></returns>
         protected uint GetCurrentIteration()
         {
-            var iteration = (uint)0;
+            uint iteration = 0;
             // Stack enumeration goes from the top down, so this returns the innermost kinetic
             // loop's count.
             foreach (var package in this.ControlStepStack)
@@ -1011,8 +1010,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
             // Valid only when IsLoopHandledByInstrument returned true, which guarantees exactly
             // one child.
             var measurementStep = node.Children[0].Step;
-            var result = this.CreateExecutableLoopStep(measurementStep, node.Step);
-            return result;
+            return this.CreateExecutableLoopStep(measurementStep, node.Step);
         }
 
         /// <summary>
