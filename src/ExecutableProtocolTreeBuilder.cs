@@ -24,7 +24,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         {
             // Only steps whose ParentStep is null become roots; every other step hangs below the
             // node of its parent.
-            var block = new ExecutableProtocolTree();
+            var tree = new ExecutableProtocolTree();
             var nodes = new List<ExecutableProtocolTreeNode>();
             nodes.AddRange(BuildTreeAndGetRoots(protocol.ProtocolSteps));
             foreach (var protocolTreeNode in nodes)
@@ -33,8 +33,8 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
             }
             // OrderBy is deferred, so Children is sorted again each time it is enumerated; the
             // nested levels were already sorted in place above.
-            block.Children = nodes.OrderBy(x => x.Step.OrderNumber);
-            return block;
+            tree.Children = nodes.OrderBy(x => x.Step.OrderNumber);
+            return tree;
         }
 
         #endregion

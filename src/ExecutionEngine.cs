@@ -463,7 +463,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
             return _instrument.TakingCommands;
         }
 
-        public System.Guid GetCurrentStepId()
+        public Guid GetCurrentStepId()
         {
             var step = _protocolRunner.GetCurrentStep();
             if (step == null || step.DomainStep == null)
@@ -1330,7 +1330,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
 
                 // Save session to original location 
                 var path = _session.GetLoadedPath();
-                var toguidAppend = false;
+                var folderDisappeared = false;
                 var errorMsg = String.Empty;
                 _instrument.WriteToLog(">>",
                     string.Format("ExecutionEngine.EndPersisting() - Check file \"{0}\" existence.", path),
@@ -1358,7 +1358,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                     
                     // Update loaded path in session
                     _session.SetLoadedPath(path);
-                    toguidAppend = true;
+                    folderDisappeared = true;
                     
                     errorMsg = String.Format(Platform_ExecutionEngine.ErrorMsgFolderDisappeared, fi.DirectoryName, path);
                     if (_isDdeVersion)
@@ -1410,7 +1410,7 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                     _instrument.SerialNumber);
                 var di = new DirectoryInfo(_sessionContainer.TempFolder);
                 di.Delete(true);
-                if (toguidAppend)
+                if (folderDisappeared)
                 {
                     var ea = new ExecutionErrorEventArgs { ErrorMessage = errorMsg, Time = DateTime.UtcNow };
                     this.HandleEventAsync(this, ea, ExecutionError);
@@ -1475,21 +1475,21 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
                             });
                     }
                 };
-            command.Executing += (e, v) =>
+            command.Executing += (s, e) =>
                 {
-                    var cmd = e as IInstrumentCommand;
+                    var cmd = s as IInstrumentCommand;
                     lock (_sentCommands)
                     {
                         _sentCommands.Add(cmd);
                     }
                 };
-            command.CommandSent += (e, v) =>
+            command.CommandSent += (s, e) =>
                 {
 
                 };
-            command.Executed += (e, v) =>
+            command.Executed += (s, e) =>
                 {
-                    var cmd = e as IInstrumentCommand;
+                    var cmd = s as IInstrumentCommand;
                     lock (_sentCommands)
                     {
                         _sentCommands.Remove(cmd);
@@ -1527,26 +1527,23 @@ namespace Brimerel.MIP.Platform.ExecutionEngine
         /// </summary>
         private void HandleEventAsync<T>(object sender, T ea, EventHandler<T> handler)
         {
-            var handlerCopy = handler;
-            if (handlerCopy != null)
-                Task.Factory.StartNew(() => handlerCopy(sender, ea));
+            if (handler != null)
+                Task.Factory.StartNew(() => handler(sender, ea));
         }
 
         private void HandleEvent<T>(T ea, EventHandler<T> eventHandler)
         {
-            var handler = eventHandler;
-            if (handler != null)
+            if (eventHandler != null)
             {
-                handler(this, ea);
+                eventHandler(this, ea);
             }
         }
 
         private void HandleEvent<T>(object sender, T ea, EventHandler<T> eventHandler)
         {
-            var handler = eventHandler;
-            if (handler != null)
+            if (eventHandler != null)
             {
-                handler(sender, ea);
+                eventHandler(sender, ea);
             }
         }
         
